@@ -127,7 +127,7 @@ public static class Prefs
                 if (!resp.IsSuccessStatusCode) continue;
                 await using var stream = await resp.Content.ReadAsStreamAsync();
                 var buffer = new byte[8192];
-                var read = await stream.ReadAsync(buffer.AsMemory());
+                var read = await stream.ReadAtLeastAsync(buffer.AsMemory(), buffer.Length, throwOnEndOfStream: false);
                 var body = System.Text.Encoding.UTF8.GetString(buffer, 0, read).ToLowerInvariant();
                 if (body.Contains("\"short_name\"") && body.Contains("lklas") && body.Contains("start_url"))
                     return (true, "LKLAS terdeteksi. Alamat ini bisa dipakai.");
