@@ -208,8 +208,8 @@ public partial class MainWindow : Window
         ws.IsGeneralAutofillEnabled = false;
         ws.IsSwipeNavigationEnabled = false;
         var ua = ws.UserAgent;
-        if (!ua.Contains("Nordedex/1.0", StringComparison.OrdinalIgnoreCase))
-            ws.UserAgent = ua + " Nordedex/1.0";
+        if (!ua.Contains(Prefs.UserAgentToken, StringComparison.OrdinalIgnoreCase))
+            ws.UserAgent = ua + " " + Prefs.UserAgentToken;
 
         WebView.CoreWebView2.NewWindowRequested += (_, e) =>
         {
