@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     private bool _holdBlank;
     // true selama popup (pengaturan, admin, keluar) terbuka: watchdog tidak merebut fokus
     private bool _suspendWatch;
-    private System.Threading.Tasks.TaskCompletionSource<bool>? _settingsTcs;
+    private TaskCompletionSource<bool>? _settingsTcs;
     private static readonly string[][] Letters = new[]
     {
         new[] { "q", "w", "e", "r", "t", "y", "u", "i", "o", "p" },
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
             }
             SetWindowPos(hwndSource.Handle, new IntPtr(-1 /* HWND_TOPMOST */),
                 0, 0, 0, 0, 0x0002 | 0x0001); // SWP_NOMOVE | SWP_NOSIZE
-        }), System.Windows.Threading.DispatcherPriority.Loaded);
+        }), DispatcherPriority.Loaded);
     }
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
@@ -360,8 +360,7 @@ public partial class MainWindow : Window
             {
                 var b = new Button { Content = key, Style = (Style)FindResource("KeyButton") };
                 b.Background = key == "⌫" ? new SolidColorBrush(Color.FromRgb(208, 217, 230)) : Brushes.White;
-                var label = key;
-                b.Click += (_, _) => OnKey(label);
+                b.Click += (_, _) => OnKey(key);
                 rowPanel.Children.Add(b);
             }
             KeyboardRows.Children.Add(rowPanel);
